@@ -186,7 +186,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
         // The floor of 1 keeps at least one chunk even when topK is zero or negative.
         ranked = ranked.Take(Math.Max(topK, 1)).ToList();
 
-        return intent.RoutingMode == RetrievalRoutingMode.SectionFirst
+        return intent.RoutingMode == RoutingMode.SectionFirst
             ? RouteSectionFirst(files, candidates, blendScores, ranked, intent, queryVector, queryTokens, resultsQuery, topK)
             : RouteChunkFirst(files, candidates, ranked, intent);
     }

@@ -32,8 +32,5 @@ public enum QueryKind
     Other
 }
 
-/// <summary>User-facing depth selection.</summary>
-public enum QueryDepth { Brief, Standard, Deep }
-
 /// <summary>User-facing format selection.</summary>
 public enum QueryFormat { Prose, Bullets, Steps, Table }

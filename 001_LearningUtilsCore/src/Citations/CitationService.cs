@@ -1,0 +1,6 @@
+namespace LearningUtils.Core.Citations;
+
+public class CitationService
+{
+    public CitationService(HttpClient http) { }
+}

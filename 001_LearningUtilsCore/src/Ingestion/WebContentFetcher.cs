@@ -1,0 +1,6 @@
+namespace LearningUtils.Core.Ingestion;
+
+public class WebContentFetcher
+{
+    public WebContentFetcher(HttpClient http, IJsPageFetcher js) { }
+}
