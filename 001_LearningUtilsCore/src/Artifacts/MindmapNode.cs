@@ -18,4 +18,16 @@ public class MindmapNode
     public double SubtreeHeight { get; set; }
     public double CenterX { get; set; }
     public double CenterY { get; set; }
+
+    /// <summary>Collapses every branch below this node; this node stays open.</summary>
+    public void CollapseAll()
+    {
+        foreach (var c in Children) { c.IsCollapsed = !c.IsLeaf; c.CollapseAll(); }
+    }
+
+    public void ExpandAll()
+    {
+        IsCollapsed = false;
+        foreach (var c in Children) c.ExpandAll();
+    }
 }

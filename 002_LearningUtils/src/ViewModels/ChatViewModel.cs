@@ -230,7 +230,7 @@ public partial class ChatViewModel : ObservableObject
         var throttle = Stopwatch.StartNew();
         // Track the latest pipeline phase so prompt-processing progress is
         // only shown while the answer is being produced.
-        var phase = ChatPhase.Routing;
+        var phase = ChatPhase.Understanding;
 
         // Subscribed for this turn only and removed in finally, so progress never reaches an
         // earlier message.
@@ -255,15 +255,15 @@ public partial class ChatViewModel : ObservableObject
             // Run the blocking local-inference call off the UI thread — otherwise the
             // spinner/stop button freeze until the first token streams in.
             var result = await Task.Run(() => chat.SendAsync(sessionId, text,
-                setPhase: p => { phase = p; dispatcher.InvokeAsync(() => assistant.PhaseLabel = p switch
+                onPhase: p => { phase = p; dispatcher.InvokeAsync(() => assistant.PhaseLabel = p switch
                 {
-                    ChatPhase.Routing => "Understanding your question…",
-                    ChatPhase.Retrieving => "Searching your sources…",
+                    ChatPhase.Understanding => "Understanding your question…",
+                    ChatPhase.Searching => "Searching your sources…",
                     ChatPhase.Condensing => "Condensing sources…",
-                    ChatPhase.Answering => "Writing the answer…",
+                    ChatPhase.Writing => "Writing the answer…",
                     _ => null
                 }); },
-                onDelta: snapshot =>
+                onProgress: snapshot =>
                 {
                     // Streamed text replaces the phase label once tokens arrive.
                     if (throttle.ElapsedMilliseconds < 80) return; // ~13/sec
@@ -317,7 +317,7 @@ public partial class ChatViewModel : ObservableObject
         // Surface prompt-processing progress only during the answering phase.
         void OnProcessingProgress()
         {
-            if (phase != ChatPhase.Answering || !_llm.IsProcessingPrompt) return;
+            if (phase != ChatPhase.Writing || !_llm.IsProcessingPrompt) return;
             // PromptProgress is scaled by 100: 0.42 shows as "Processing prompt… 42%".
             var pct = _llm.PromptProgress * 100;
             dispatcher.InvokeAsync(() =>

@@ -1,0 +1,18 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace LearningUtils.ViewModels;
+
+public partial class ArtifactItem : ObservableObject
+{
+    public ArtifactItem(Guid id, string kind, string name, string? badge) { Id = id; Kind = kind; _name = name; Badge = badge; }
+
+    public static ArtifactItem Generating(string kind, Guid notebookId) => throw new NotImplementedException("Notebook screens: list, detail, sessions, chat, sources, artifacts, transform");
+
+    public Guid Id { get; }
+    public string Kind { get; }
+    public string? Badge { get; }
+    public bool IsGenerating { get; init; }
+    public Guid NotebookId { get; set; }
+    [ObservableProperty] private string _name;
+    [ObservableProperty] private bool _isNew;
+}

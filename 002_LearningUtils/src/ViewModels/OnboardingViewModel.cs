@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace LearningUtils.ViewModels;
+
+public partial class OnboardingViewModel : ObservableObject
+{
+}
