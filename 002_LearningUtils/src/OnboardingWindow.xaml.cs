@@ -1,3 +1,4 @@
+using System.Windows;
 using LearningUtils.ViewModels;
 using Wpf.Ui.Controls;
 
@@ -5,5 +6,13 @@ namespace LearningUtils;
 
 public partial class OnboardingWindow : FluentWindow
 {
-    public OnboardingWindow(OnboardingViewModel viewModel) { InitializeComponent(); DataContext = viewModel; }
+    public OnboardingWindow(OnboardingViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+        // Finishing and closing both end here, so either marks onboarding done.
+        Closed += (_, _) => viewModel.Complete();
+    }
+
+    private void OnFinish(object sender, RoutedEventArgs e) => Close();
 }
