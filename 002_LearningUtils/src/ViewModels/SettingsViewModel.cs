@@ -24,7 +24,8 @@ public partial class SettingsViewModel : ObservableObject
     private readonly DatabaseBackupService _backup;
     private readonly IServiceProvider _services;
     private readonly AppSettings _settings;
-    private IReadOnlyList<string>? _gpus;
+    // WMI is slow and the GPUs do not change while the app runs.
+    private static IReadOnlyList<string>? s_gpus;
     private bool _attached;
 
     [ObservableProperty] private string _chatStatus = "";
@@ -68,12 +69,12 @@ public partial class SettingsViewModel : ObservableObject
         UpdateStatus();
     }
 
-    /// <summary>Backend and device from the server log, plus the GPUs Windows reports (queried once).</summary>
+    /// <summary>Backend and device from the server log, plus the GPUs Windows reports (queried once per run).</summary>
     public void RefreshAccelerator()
     {
         Accelerator = AcceleratorInfo.Summary(_host.LogText);
-        _gpus ??= AcceleratorInfo.SystemGpus();
-        SystemGpus = _gpus.Count == 0 ? "No GPU reported by Windows" : string.Join(", ", _gpus);
+        s_gpus ??= AcceleratorInfo.SystemGpus();
+        SystemGpus = s_gpus.Count == 0 ? "No GPU reported by Windows" : string.Join(", ", s_gpus);
     }
 
     public void Detach()
