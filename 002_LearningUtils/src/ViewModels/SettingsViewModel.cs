@@ -25,7 +25,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly IServiceProvider _services;
     private readonly AppSettings _settings;
     // WMI is slow and the GPUs do not change while the app runs.
-    private static IReadOnlyList<string>? s_gpus;
+    private static IReadOnlyList<string>? _gpus;
     private bool _attached;
 
     [ObservableProperty] private string _chatStatus = "";
@@ -73,8 +73,8 @@ public partial class SettingsViewModel : ObservableObject
     public void RefreshAccelerator()
     {
         Accelerator = AcceleratorInfo.Summary(_host.LogText);
-        s_gpus ??= AcceleratorInfo.SystemGpus();
-        SystemGpus = s_gpus.Count == 0 ? "No GPU reported by Windows" : string.Join(", ", s_gpus);
+        _gpus ??= AcceleratorInfo.SystemGpus();
+        SystemGpus = _gpus.Count == 0 ? "No GPU reported by Windows" : string.Join(", ", _gpus);
     }
 
     public void Detach()
