@@ -28,6 +28,8 @@ public partial class App : Application
     {
         try
         {
+            // Velopack's install and update hooks run (and exit) here, before anything else starts.
+            Velopack.VelopackApp.Build().Run();
             base.OnStartup(e);
             // Marking the exception handled keeps the app running after an unhandled UI-thread
             // error.
