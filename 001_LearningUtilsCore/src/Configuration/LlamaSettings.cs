@@ -6,6 +6,8 @@ public class LlamaSettings
 {
     /// <summary>Release tag of the `llama-server` binary to use.</summary>
     public string LlamaServerVersion { get; set; } = "latest";
+    /// <summary>Base URL of the model hub that GGUF models are listed and downloaded from.</summary>
+    public string ModelHubUrl { get; set; } = "https://huggingface.co";
 
     /// <summary>Inference backend for chat / artifacts.</summary>
     public AiBackend Backend { get; set; }
