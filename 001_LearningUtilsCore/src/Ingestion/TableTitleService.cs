@@ -38,7 +38,8 @@ public class TableTitleService
         foreach (var batch in tables.Chunk(Batch))
         {
             var prompt = string.Join("\n\n", batch.Select((t, i) =>
-                $"[{i}] Section: {t.Chunk.SectionKey}\n" +
+                $"[{i}]\n" +
+                (t.Chunk.SectionKey is { } section ? $"Section: {section}\n" : "") +
                 (t.Start > 0 ? $"Caption: {t.Lines[t.Start - 1]}\n" : "") +
                 TocService.Cut(string.Join("\n", t.Lines.Skip(t.Start).TakeWhile(IsRow)), MaxTableChars)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.TableTitlesInstruction, ct: ct);

@@ -20,7 +20,7 @@ public class WebContentFetcher
         ["script", "style", "noscript", "template", "svg", "nav", "footer", "aside", "form", "iframe", "button"];
     private static readonly HashSet<string> Blocks =
         ["p", "div", "section", "article", "main", "ul", "ol", "li", "pre", "blockquote", "dl", "dt", "dd",
-         "figure", "figcaption", "h1", "h2", "h3", "h4", "h5", "h6", "table", "tr", "hr", "details", "summary"];
+         "figure", "figcaption", "h1", "h2", "h3", "h4", "h5", "h6", "table", "hr", "details", "summary"];
 
     private readonly HttpClient _http;
     private readonly IJsPageFetcher _js;
