@@ -34,6 +34,7 @@ public partial class NotebookDetailPage : Page
             if (navigation.CurrentNotebookId is { } id)
                 await viewModel.LoadAsync(id);
         };
+        Unloaded += (_, _) => viewModel.Detach();
     }
 
     /// <summary>把笔记本区高度钉到「窗口高度 − 主区顶部 − 底部边距」——会话列表 / 对话区都有滚动，固定后各自在内部滚动。</summary>
@@ -108,6 +109,13 @@ public partial class NotebookDetailPage : Page
             e.Handled = true;
             _viewModel.Sessions.CancelRename(item);
         }
+    }
+
+    /// <summary>Source card under an answer: shows the cited source's full text below the card.</summary>
+    private void OnSourceCardClick(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (sender is System.Windows.FrameworkElement { DataContext: SourceItem source } card)
+            Controls.CitationPopover.Show(source, card);
     }
 
     /// <summary>编辑框失焦 = 自动提交（与 Windows 资源管理器重命名行为一致）。</summary>

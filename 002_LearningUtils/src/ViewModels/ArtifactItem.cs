@@ -6,7 +6,9 @@ public partial class ArtifactItem : ObservableObject
 {
     public ArtifactItem(Guid id, string kind, string name, string? badge) { Id = id; Kind = kind; _name = name; Badge = badge; }
 
-    public static ArtifactItem Generating(string kind, Guid notebookId) => throw new NotImplementedException("Notebook screens: list, detail, sessions, chat, sources, artifacts, transform");
+    /// <summary>A content-free placeholder shown in the strip while its artifact generates.</summary>
+    public static ArtifactItem Generating(string kind, Guid notebookId) =>
+        new(Guid.NewGuid(), kind, "Generating…", null) { IsGenerating = true, NotebookId = notebookId };
 
     public Guid Id { get; }
     public string Kind { get; }
