@@ -32,11 +32,11 @@ public partial class CitationsViewModel : ObservableObject
     /// <summary>True once generation has finished successfully — activates the rich
     /// toolbar and flips the output box from plain to rendered-rich text.</summary>
     [ObservableProperty] private bool _isRich;
-    [ObservableProperty] private bool _isProcessing;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanGenerate))] private bool _isProcessing;
     [ObservableProperty] private string _statusText = "";
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private string? _completionBanner;
-    [ObservableProperty] private bool _providerReady;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanGenerate))] private bool _providerReady;
     [ObservableProperty] private string _providerBadge = "";
 
     public CitationsViewModel(CitationGenerationService gen, LlamaServerProvider llm,
@@ -54,9 +54,15 @@ public partial class CitationsViewModel : ObservableObject
         _customSystemPrompt = prefs.CitationSystemPrompt ?? "";
         _customInstruction = prefs.CitationInstruction ?? "";
 
-        // HasMultipleSources is computed, so it must be raised by hand whenever the row list
-        // changes.
-        Sources.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasMultipleSources));
+        // HasMultipleSources and CanGenerate are computed, so they must be raised by hand whenever
+        // the row list or a row changes.
+        Sources.CollectionChanged += (_, e) =>
+        {
+            OnPropertyChanged(nameof(HasMultipleSources));
+            OnPropertyChanged(nameof(CanGenerate));
+            foreach (CitationSourceRow row in e.NewItems ?? Array.Empty<CitationSourceRow>())
+                row.PropertyChanged += (_, _) => OnPropertyChanged(nameof(CanGenerate));
+        };
         Sources.Add(new CitationSourceRow());   // always at least one empty row
         RefreshProvider();
     }
