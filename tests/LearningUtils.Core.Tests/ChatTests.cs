@@ -33,15 +33,14 @@ public class ChatTests
         var result = await sp.GetRequiredService<ChatService>().SendAsync(sessionId, "What does photosynthesis produce?", phases.Add, progress.Add);
 
         var answer = result.AssistantMessage.Content;
-        Assert.Contains("glucose", answer);
-        Assert.Contains("[1]", answer);
         Assert.Equal([ChatPhase.Understanding, ChatPhase.Searching, ChatPhase.Writing], phases);
         Assert.StartsWith(progress[0], progress[^1]);
         var db = Db(sp);
         var saved = await db.Messages.Where(m => m.SessionId == sessionId).OrderBy(m => m.CreatedAt).ToListAsync();
         Assert.Equal(["user", "assistant"], saved.Select(m => m.Role));
         Assert.Equal(answer, saved[1].Content);
-        Assert.Contains(saved[1].Sources, s => s.Index == 1 && s.FullText!.Contains("glucose"));
+        var glucose = Assert.Single(saved[1].Sources, s => s.FullText!.Contains("glucose"));
+        Assert.Contains($"glucose [{glucose.Index}]", answer);
         Assert.Equal(result.Intent.Kind, saved[1].Plan!.Kind);
         Assert.Equal("What does photosynthesis produce?", (await db.Sessions.SingleAsync()).Name);
         Assert.True((await db.Notebooks.SingleAsync(n => n.Id == nbId)).UpdatedAt > before);
@@ -59,15 +58,15 @@ public class ChatTests
         await db.SaveChangesAsync();
         var (chat, recorder) = RecordingChat(sp);
 
-        var result = await chat.SendAsync(sessionId, "What do they produce?", null, null);
+        await chat.SendAsync(sessionId, "What do they produce?", null, null);
 
         var rewrite = recorder.Calls.Single(c => c.Instructions == RetrievalPrompts.QueryRewriteInstruction);
         Assert.DoesNotContain("message 1 ", rewrite.Prompt);
         Assert.Contains("message 2 ", rewrite.Prompt);
         var hyde = recorder.Calls.Single(c => c.Instructions == RetrievalPrompts.HydeInstruction);
         Assert.Equal(rewrite.Reply.Trim(), hyde.Prompt);
+        Assert.Contains("mitochondria", hyde.Prompt);
         Assert.Equal(8, recorder.Calls.Single(c => c.History is not null).History!.Count);
-        Assert.Contains("ATP", result.AssistantMessage.Content);
     }
 
     [Fact]

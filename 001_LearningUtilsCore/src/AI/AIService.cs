@@ -126,7 +126,7 @@ public class AIService
         if (history.Count == 0) return question;
         var sb = new StringBuilder("Conversation:\n");
         foreach (var (role, content) in history) sb.Append(role).Append(": ").AppendLine(Cut(content, HistoryEntryCap).ReplaceLineEndings(" "));
-        return sb.Append("\nLatest message: ").Append(question).ToString();
+        return sb.Append("\nQuestion: ").Append(question).ToString();
     }
 
     /// <summary>"[N] file · Section: … · Table" headers, each followed by its text.</summary>
