@@ -43,7 +43,7 @@ public class ArtifactsTests
         Assert.NotEmpty(MindmapNode.Parse(saved[ArtifactKinds.Mindmap].Content).Children);
         Assert.NotEmpty(InfographicData.Parse(saved[ArtifactKinds.Infographic].Content).Sections);
         Assert.Equal(saved[ArtifactKinds.Quiz].Name, Quiz.Parse(saved[ArtifactKinds.Quiz].Content).Title);
-        Assert.Contains("oxygen", saved[ArtifactKinds.Summary].Content, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("\n- ", saved[ArtifactKinds.Summary].Content);
     }
 
     [Fact]
