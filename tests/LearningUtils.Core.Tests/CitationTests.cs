@@ -1,0 +1,128 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using LearningUtils.Core.AI;
+using LearningUtils.Core.Citations;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LearningUtils.Core.Tests;
+
+public class CitationTests
+{
+    // One loopback listener for the class; each test serves its pages under its own paths.
+    private static readonly Dictionary<string, string> Pages = new();
+    private static readonly Lazy<string> Site = new(StartSite);
+
+    private static string StartSite()
+    {
+        var listener = new HttpListener();
+        var url = $"http://127.0.0.1:{FreePort()}/";
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var ctx = await listener.GetContextAsync();
+                string? html;
+                lock (Pages) Pages.TryGetValue(ctx.Request.Url!.AbsolutePath, out html);
+                ctx.Response.StatusCode = html is null ? 404 : 200;
+                ctx.Response.ContentType = "text/html; charset=utf-8";
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(html ?? "not found"));
+                ctx.Response.Close();
+            }
+        });
+        return url;
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private static string Serve(string head)
+    {
+        var path = "/" + Guid.NewGuid().ToString("N");
+        lock (Pages) Pages[path] = $"<!DOCTYPE html><html><head>{head}</head><body><p>Body</p></body></html>";
+        return Site.Value + path[1..];
+    }
+
+    private static CitationSourceInput Url(string url) => new() { Type = CitationSourceType.Url, Url = url, Text = "" };
+
+    [Fact]
+    public void Styles_round_trip_through_their_stored_names_and_unknown_names_give_apa()
+    {
+        Assert.Equal(6, CitationStyleInfo.All.Count);
+        foreach (var style in CitationStyleInfo.All)
+            Assert.Equal(style, CitationStyleInfo.FromRaw(CitationStyleInfo.RawValue(style)));
+        Assert.Equal(["APA 7", "Harvard", "MLA 9", "Chicago 17", "IEEE", "Vancouver"], CitationStyleInfo.All.Select(CitationStyleInfo.RawValue));
+        Assert.Equal(CitationStyle.Apa, CitationStyleInfo.FromRaw(null));
+        Assert.Equal(CitationStyle.Apa, CitationStyleInfo.FromRaw("Turabian"));
+    }
+
+    private const string Ld = """
+        <script type="application/ld+json">{"@graph":[{"@type":"WebSite","name":"Ld Site"},
+        {"@type":"NewsArticle","headline":"Ld Title","author":[{"@type":"Person","name":"Ld Author"},"Ld Second"],
+        "datePublished":"2019-07","publisher":{"@type":"Organization","name":"Ld Press"}}]}</script>
+        """;
+    private const string Og = """
+        <meta property="og:title" content="Og Title"><meta property="og:site_name" content="Og Site">
+        <meta property="article:author" content="https://social.example/og.author"><meta property="article:author" content="Og Author">
+        <meta property="article:published_time" content="2020-02-03T08:00:00Z">
+        """;
+    private const string Cit = """
+        <meta name="citation_title" content="Cit Title"><meta name="citation_author" content="Cit, Anna">
+        <meta name="citation_author" content="Cit, Ben"><meta name="citation_journal_title" content="Cit Journal">
+        <meta name="citation_publication_date" content="2021/05/06">
+        """;
+    private const string Plain = """<title> Plain  Title </title><meta name="author" content="Plain Author">""";
+
+    [Theory]
+    [InlineData(Plain + Ld + Og + Cit, "Cit Title", "Cit, Anna|Cit, Ben", "Cit Journal", "2021-05-06")]
+    [InlineData(Plain + Ld + Og, "Og Title", "Og Author", "Og Site", "2020-02-03")]
+    [InlineData(Plain + Ld, "Ld Title", "Ld Author|Ld Second", "Ld Press", "2019-07-01")]
+    [InlineData(Plain, "Plain Title", "Plain Author", null, null)]
+    public async Task Each_field_comes_from_citation_meta_then_open_graph_then_json_ld_then_the_title(
+        string head, string title, string authors, string? site, string? date)
+    {
+        await using var sp = await TestServices.BuildAsync();
+        var url = Serve(head);
+        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(Url(url));
+        Assert.Equal((title, authors, site, date, url), (m.Title, string.Join("|", m.Authors), m.Site, m.Published?.ToString("yyyy-MM-dd"), m.Url));
+        Assert.Equal(DateOnly.FromDateTime(DateTime.Now), m.Accessed);
+        Assert.Null(m.Note);
+    }
+
+    [Theory]
+    [InlineData("2018", "2018-01-01", DatePrecision.Year)]
+    [InlineData("2018-11", "2018-11-01", DatePrecision.Month)]
+    [InlineData("2018-02-30", "2018-02-01", DatePrecision.Month)]
+    [InlineData("2018-11-05T23:30:00-08:00", "2018-11-05", DatePrecision.Day)]
+    [InlineData("November 5, 2018", "2018-11-05", DatePrecision.Day)]
+    [InlineData("soon", null, DatePrecision.None)]
+    public async Task The_published_date_keeps_only_as_much_as_the_page_gives(string raw, string? date, DatePrecision precision)
+    {
+        await using var sp = await TestServices.BuildAsync();
+        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(
+            Url(Serve($"""<meta name="citation_publication_date" content="{raw}">""")));
+        Assert.Equal((date, precision), (m.Published?.ToString("yyyy-MM-dd"), m.DatePrecision));
+    }
+
+    [Fact]
+    public async Task Generation_fails_clearly_when_no_model_can_be_started()
+    {
+        await using var sp = await TestServices.BuildAsync();
+        var statuses = new List<string>();
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(async () =>
+        {
+            await foreach (var _ in sp.GetRequiredService<CitationGenerationService>().GenerateStreamAsync(
+                [Url(Serve(Plain))], CitationStyle.Apa, null, null, statuses.Add)) { }
+        });
+        Assert.Contains("model", ex.Message);
+        Assert.Empty(statuses);
+    }
+}
