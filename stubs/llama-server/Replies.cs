@@ -40,11 +40,36 @@ internal static class Replies
     }
 
     /// <summary>
-    /// Citation formatting (CitationGenerationService). The project has no citation instruction yet: when
-    /// CitationPrompts is added, recognise its marker here and build the entries its rule asks for.
-    /// Until then no request is taken for a citation request.
+    /// Citation formatting (CitationPrompts.Instruction): one "N. " entry per "Source N" block of the request,
+    /// built from its labelled fields in the named style's order; unknown fields are left out, never made up.
     /// </summary>
-    private static string? Citation(string system, string user) => null;
+    private static string? Citation(string system, string user)
+    {
+        if (Regex.Match(system, @"You write bibliography entries in (.+?) style\.") is not { Success: true } m) return null;
+        var style = m.Groups[1].Value;
+        var sources = Regex.Split(user.Replace("\r", ""), @"^Source \d+\n", RegexOptions.Multiline).Skip(1)
+            .Select(b => b.Split('\n').Select(l => Regex.Match(l, @"^(\w+): (.+)$")).Where(x => x.Success)
+                .GroupBy(x => x.Groups[1].Value).ToDictionary(g => g.Key, g => g.First().Groups[2].Value.Trim()));
+        static string? P(string? v, string format) => v is null ? null : string.Format(format, v);
+        return string.Join("\n\n", sources.Select((s, i) =>
+        {
+            string? F(string key) => s.TryGetValue(key, out var v) ? v : null;
+            var authors = F("Authors")?.Split("; ");
+            var who = authors is null ? null : authors.Length == 1 ? authors[0]
+                : string.Join(", ", authors[..^1]) + (style.StartsWith("APA") ? ", & " : " and ") + authors[^1];
+            var (title, site, date, url) = (F("Title") ?? F("URL") ?? "Untitled", F("Site"), F("Published"), F("URL"));
+            string?[] parts = style switch
+            {
+                _ when style.StartsWith("APA") => [who, $"({date ?? "n.d."}).", $"*{title}*.", P(site, "{0}."), url],
+                _ when style.StartsWith("Harvard") => [who, $"({date?[..4] ?? "no date"})", $"*{title}*.", P(site, "{0}."),
+                    P(url, "Available at: {0}"), P(F("Accessed"), "(Accessed: {0}).")],
+                _ when style.StartsWith("IEEE") => [P(who, "{0},"), $"\"{title},\"", P(site, "*{0}*,"), P(date, "{0}."), P(url, "[Online]. Available: {0}")],
+                _ when style.StartsWith("Vancouver") => [P(who, "{0}."), $"{title} [Internet].", P(site, "{0};"), P(date, "{0}."), P(url, "Available from: {0}")],
+                _ => [P(who, "{0}."), $"\"{title}.\"", P(site, "*{0}*,"), P(date, "{0}."), url],   // MLA, Chicago
+            };
+            return $"{i + 1}. " + string.Join(' ', parts.Where(p => p is not null));
+        }));
+    }
 
     // ── Retrieval ────────────────────────────────────────────────────────────
 

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using LearningUtils.Core.AI;
 using LearningUtils.Core.Citations;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,6 +53,16 @@ public class CitationTests
     }
 
     private static CitationSourceInput Url(string url) => new() { Type = CitationSourceType.Url, Url = url, Text = "" };
+
+    /// <summary>Runs a generation; returns every yielded text, the status lines and the numbered entries of the last text.</summary>
+    private static async Task<(List<string> Texts, List<string> Statuses, List<string> Entries)> Generate(
+        CitationGenerationService gen, List<CitationSourceInput> sources, CitationStyle style, string? system = null, string? instruction = null)
+    {
+        var (texts, statuses) = (new List<string>(), new List<string>());
+        await foreach (var t in gen.GenerateStreamAsync(sources, style, system, instruction, statuses.Add)) texts.Add(t);
+        var entries = Regex.Matches(texts.LastOrDefault() ?? "", @"^\d+\. (.+)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+        return (texts, statuses, entries);
+    }
 
     [Fact]
     public void Styles_round_trip_through_their_stored_names_and_unknown_names_give_apa()
@@ -124,5 +135,77 @@ public class CitationTests
         });
         Assert.Contains("model", ex.Message);
         Assert.Empty(statuses);
+    }
+
+    [Fact]
+    public async Task Two_pages_and_a_pasted_text_become_a_three_entry_bibliography_in_apa_and_again_in_ieee()
+    {
+        await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
+        var gen = sp.GetRequiredService<CitationGenerationService>();
+        List<CitationSourceInput> sources = [Url(Serve(Cit)), Url(Serve(Og + Ld)),
+            new() { Type = CitationSourceType.Text, Url = "", Text = "\n  Notes on River Deltas\nSediment builds up where rivers meet the sea." }];
+        var results = new List<List<string>>();
+        foreach (var style in new[] { CitationStyle.Apa, CitationStyle.Ieee })
+        {
+            var (texts, statuses, entries) = await Generate(gen, sources, style);
+            Assert.Equal(["Fetching source 1 of 3…", "Fetching source 2 of 3…", "Fetching source 3 of 3…",
+                $"Writing {CitationStyleInfo.RawValue(style)} citations…"], statuses);
+            Assert.True(texts.Count > 1);
+            Assert.All(texts.Zip(texts.Skip(1)), p => Assert.StartsWith(p.First, p.Second));
+            Assert.Equal(3, entries.Count);
+            Assert.Contains("Cit Title", entries[0]);
+            Assert.Contains("Cit, Anna", entries[0]);
+            Assert.Contains("Og Title", entries[1]);
+            Assert.Contains("Notes on River Deltas", entries[2]);
+            results.Add(entries);
+        }
+        Assert.NotEqual(results[0], results[1]);
+    }
+
+    [Fact]
+    public async Task Custom_system_prompt_and_instruction_reach_the_model()
+    {
+        await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
+        var model = new RecordingProvider(sp.GetRequiredService<IAIProvider>());
+        var gen = new CitationGenerationService(sp.GetRequiredService<CitationService>(), model);
+        var (_, _, entries) = await Generate(gen, [Url(Serve(Cit))], CitationStyle.Mla, "Prefer British spelling.", "Add the DOI if given.");
+        Assert.StartsWith("You write bibliography entries in MLA 9 style.", model.Instructions);
+        Assert.EndsWith("\nPrefer British spelling.", model.Instructions);
+        Assert.EndsWith("\n\nAdditional instructions: Add the DOI if given.", model.Prompt);
+        Assert.Contains("Cit Title", Assert.Single(entries));
+    }
+
+    [Fact]
+    public async Task An_unreachable_or_malformed_url_still_gets_an_entry_and_a_status_note()
+    {
+        await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
+        var dead = $"http://127.0.0.1:{FreePort()}/gone";
+        var (_, statuses, entries) = await Generate(sp.GetRequiredService<CitationGenerationService>(),
+            [Url(dead), Url("www.example.org/page"), Url(Serve(Cit))], CitationStyle.Apa);
+        Assert.Contains(statuses, s => s.StartsWith("Source 1: The page could not be fetched"));
+        Assert.Contains(statuses, s => s.StartsWith("Source 2: The page could not be fetched"));
+        Assert.Equal(3, entries.Count);
+        Assert.Contains(dead, entries[0]);
+        Assert.Contains("www.example.org/page", entries[1]);
+    }
+
+    /// <summary>Passes everything to the real provider and keeps the last prompt and instructions it was given.</summary>
+    private sealed class RecordingProvider(IAIProvider inner) : IAIProvider
+    {
+        public string Prompt { get; private set; } = "";
+        public string Instructions { get; private set; } = "";
+        public string Name => inner.Name;
+        public bool IsAvailable => inner.IsAvailable;
+        public int MaxChunkCharacters => inner.MaxChunkCharacters;
+        public Task<bool> EnsureReadyAsync(CancellationToken ct = default) => inner.EnsureReadyAsync(ct);
+        public Task<string> GenerateAsync(string prompt, string instructions, int? maxTokensHint = null, CancellationToken ct = default) =>
+            throw new NotSupportedException();
+        public IAsyncEnumerable<string> GenerateStreamAsync(string prompt, string instructions, int? maxTokensHint = null, CancellationToken ct = default)
+        {
+            (Prompt, Instructions) = (prompt, instructions);
+            return inner.GenerateStreamAsync(prompt, instructions, maxTokensHint, ct);
+        }
+        public IAsyncEnumerable<string> GenerateChatStreamAsync(IReadOnlyList<(string Role, string Content)> history, string prompt,
+            string instructions, int? maxTokensHint = null, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }
