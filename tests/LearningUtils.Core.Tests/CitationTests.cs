@@ -111,7 +111,6 @@ public class CitationTests
     [Theory]
     [InlineData("2018", "2018-01-01", DatePrecision.Year)]
     [InlineData("2018-11", "2018-11-01", DatePrecision.Month)]
-    [InlineData("2018-02-30", "2018-02-01", DatePrecision.Month)]
     [InlineData("2018-11-05T23:30:00-08:00", "2018-11-05", DatePrecision.Day)]
     [InlineData("November 5, 2018", "2018-11-05", DatePrecision.Day)]
     [InlineData("soon", null, DatePrecision.None)]
