@@ -1,3 +1,4 @@
+// Part of the WPF-UI stand-in (see WpfUi.cs).
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
