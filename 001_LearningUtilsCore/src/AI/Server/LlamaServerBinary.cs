@@ -40,10 +40,11 @@ public class LlamaServerBinary(HttpClient http, ILogger<LlamaServerBinary> logge
         await ModelDownloadService.DownloadFileAsync(http, asset.GetProperty("browser_download_url").GetString()!, zip, progress, ct);
         if (Directory.Exists(unpacked)) Directory.Delete(unpacked, true);
         ZipFile.ExtractToDirectory(zip, unpacked);
-        // Some builds keep the binaries in a subfolder (build/bin); that folder becomes <version>.
+        // Some builds keep the binaries in a subfolder (build/bin), others at the top (then the whole
+        // unpacked folder moves); the folder holding them becomes <version>.
         var bin = Path.GetDirectoryName(Directory.GetFiles(unpacked, Path.GetFileName(exe), SearchOption.AllDirectories).First())!;
         Directory.Move(bin, Path.GetDirectoryName(exe)!);
-        Directory.Delete(unpacked, true);
+        if (Directory.Exists(unpacked)) Directory.Delete(unpacked, true);
         File.Delete(zip);
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute);
