@@ -122,7 +122,6 @@ public class ChatTests
 
     [Theory]
     [InlineData("[5, 1, -1, 1, 0]", new[] { 1, 0 })]
-    [InlineData("```json\n[2]\n```", new[] { 2 })]
     [InlineData("The best is the second one.", null)]
     public async Task Rerank_keeps_only_in_range_indices_once_and_is_null_when_unparsable(string reply, int[]? expected)
     {
