@@ -30,8 +30,9 @@ public partial class SessionsViewModel : ObservableObject
     partial void OnSelectedChanged(SessionItem? value)
     {
         // The returned task is not awaited, so loading the chat runs on while selection handling
-        // returns.
-        if (value is not null)
+        // returns. A rebuild re-selecting the session the chat already shows loads nothing, so the
+        // turn's unsaved bubbles (errors, stops, stats) stay.
+        if (value is not null && value.Id != _chat.SessionId)
             _chat.LoadSessionAsync(value.Id);
     }
 
