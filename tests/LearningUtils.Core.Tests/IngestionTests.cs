@@ -94,7 +94,8 @@ public class IngestionTests
         Assert.Contains("| Model | Accuracy | Loss |\n| --- | --- | --- |\n| Baseline | 81.2 | 0.52 |\n| Ours | 93.4 | 0.21 |", file.ExtractedText);
         var lines = Assert.Single(file.Chunks).Text.Split('\n');
         var header = Array.IndexOf(lines, "| Model | Accuracy | Loss |");
-        Assert.Matches(@"^Table: \S", lines[header - 1]);
+        // The sentence above the table is its caption, which the model titles it by.
+        Assert.Equal("Table: The models were compared on one test set.", lines[header - 1]);
     }
 
     [Theory]

@@ -40,7 +40,8 @@ public class TableTitleService
             var prompt = string.Join("\n\n", batch.Select((t, i) =>
                 $"[{i}]\n" +
                 (t.Chunk.SectionKey is { } section ? $"Section: {section}\n" : "") +
-                (t.Start > 0 ? $"Caption: {t.Lines[t.Start - 1]}\n" : "") +
+                // Extractors leave a blank line above a table, so the caption is the nearest line with text.
+                (t.Lines.Take(t.Start).LastOrDefault(l => l.Trim().Length > 0) is { } caption ? $"Caption: {caption}\n" : "") +
                 TocService.Cut(string.Join("\n", t.Lines.Skip(t.Start).TakeWhile(IsRow)), MaxTableChars)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.TableTitlesInstruction, ct: ct);
             foreach (var r in TocService.Parse<TableTitle>(reply) ?? [])
