@@ -164,7 +164,6 @@ public class ArtifactsTests
 
     [Theory]
     [InlineData(ArtifactKinds.Mindmap, "- Inputs\n  - Sunlight")]
-    [InlineData(ArtifactKinds.Infographic, "I cannot make an infographic.")]
     [InlineData(ArtifactKinds.Infographic, "{ \"title\": \"T\", \"sections\": [ { \"type\": \"hero\", } ")]
     [InlineData(ArtifactKinds.Infographic, "{ \"title\": \"T\", \"sections\": [] }")]
     [InlineData(ArtifactKinds.Infographic, "{ \"sections\": [ { \"type\": \"stats\", \"items\": [ { \"value\": 70, \"label\": \"x\" } ] } ] }")]

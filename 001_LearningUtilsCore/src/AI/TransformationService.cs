@@ -1,7 +1,5 @@
 using System.Text.RegularExpressions;
-using LearningUtils.Core.Configuration;
 using LearningUtils.Core.Prompts;
-using Microsoft.Extensions.Options;
 
 namespace LearningUtils.Core.AI;
 
@@ -10,7 +8,7 @@ public class TransformationService
 {
     private readonly IAIProvider _ai;
 
-    public TransformationService(IAIProvider provider, IOptions<AppSettings> options) { _ai = provider; }
+    public TransformationService(IAIProvider provider) => _ai = provider;
 
     public Task<string> TranslateAsync(string text, string targetLanguage, Action<double>? onProgress = null, CancellationToken ct = default) =>
         RunAsync(text, TranslationPrompts.System(targetLanguage), 0, onProgress, ct);
@@ -34,8 +32,7 @@ public class TransformationService
     /// <summary>Sends each piece with the instruction and joins the replies; <paramref name="extraSteps"/> are calls the caller makes after.</summary>
     private async Task<string> RunAsync(string text, string instructions, int extraSteps, Action<double>? onProgress, CancellationToken ct)
     {
-        if (!await _ai.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The AI model is not ready. Choose a model under Settings → Manage models.");
+        await _ai.RequireReadyAsync(ct);
         var pieces = SplitAtParagraphs(text, _ai.MaxChunkCharacters);
         var done = new List<string>();
         onProgress?.Invoke(0);

@@ -26,8 +26,7 @@ public class ArtifactService
     public async Task<(string Content, string? Title)> GenerateAsync(string kind, string text, ArtifactOptions options,
         Action<ProcessingPhase>? onPhase = null, CancellationToken ct = default)
     {
-        if (!await _ai.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The AI model is not ready. Choose a model under Settings → Manage models.");
+        await _ai.RequireReadyAsync(ct);
         var lang = _settings.PreferredLanguage;
         // One prompt takes at most MaxChunkCharacters of source; only the summary reads the whole text.
         var source = TransformationService.Clip(text, _ai.MaxChunkCharacters);

@@ -12,12 +12,9 @@ public class InfographicData
     /// <summary>Reads the model's JSON; text around the object, such as code fences, is ignored.</summary>
     public static InfographicData Parse(string json)
     {
-        var start = json.IndexOf('{');
-        var end = json.LastIndexOf('}');
+        var data = ModelReplyJson.Read<InfographicData>(json, '{', '}') ?? throw new FormatException("The model's infographic is not valid JSON.");
         try
         {
-            var data = JsonSerializer.Deserialize<InfographicData>(start >= 0 && end > start ? json[start..(end + 1)] : json, AppJson.Options)
-                ?? throw new FormatException("The infographic is empty.");
             // The typed lists are read here once, so items of the wrong shape fail now and not in the viewer.
             foreach (var s in data.Sections)
                 _ = (s.Type ?? "").ToLowerInvariant() switch
@@ -25,8 +22,8 @@ public class InfographicData
                     "stats" => s.StatItems.Count, "keypoints" => s.KeyPointItems.Count, "steps" => s.StepItems.Count,
                     "timeline" => s.TimelineItems.Count, "definitions" => s.DefinitionItems.Count, "flashcards" => s.FlashcardItems.Count, _ => 0
                 };
-            return data.Sections.Count > 0 ? data : throw new FormatException("The infographic has no sections.");
         }
-        catch (JsonException ex) { throw new FormatException("The model's infographic is not valid JSON: " + ex.Message, ex); }
+        catch (JsonException ex) { throw new FormatException("The model's infographic items do not fit their section types: " + ex.Message, ex); }
+        return data.Sections.Count > 0 ? data : throw new FormatException("The infographic has no sections.");
     }
 }

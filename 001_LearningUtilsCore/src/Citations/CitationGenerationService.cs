@@ -27,8 +27,7 @@ public class CitationGenerationService
         [EnumeratorCancellation] CancellationToken ct = default)
     {
         // Checked before fetching, so no page is downloaded when nothing can write the entries.
-        if (!await _provider.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The local AI model is not ready. Load a chat model in Settings to generate citations.");
+        await _provider.RequireReadyAsync(ct);
 
         var metadata = new List<CitationMetadata>();
         for (var i = 0; i < sources.Count; i++)

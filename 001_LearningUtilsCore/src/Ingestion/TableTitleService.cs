@@ -1,6 +1,7 @@
 using LearningUtils.Core.AI;
 using LearningUtils.Core.Models;
 using LearningUtils.Core.Prompts;
+using LearningUtils.Core.Serialization;
 
 namespace LearningUtils.Core.Ingestion;
 
@@ -22,9 +23,6 @@ public class TableTitleService
 
     public async Task TitleTablesAsync(IReadOnlyList<NotebookChunk> chunks, CancellationToken ct = default)
     {
-        if (!await _ai.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The local AI model is not available, so tables cannot be titled. Choose a chat model in Settings.");
-
         // A table starts at a pipe row whose line above is not one.
         var tables = chunks.SelectMany(c =>
         {
@@ -44,7 +42,7 @@ public class TableTitleService
                 (t.Lines.Take(t.Start).LastOrDefault(l => l.Trim().Length > 0) is { } caption ? $"Caption: {caption}\n" : "") +
                 TocService.Cut(string.Join("\n", t.Lines.Skip(t.Start).TakeWhile(IsRow)), MaxTableChars)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.TableTitlesInstruction, ct: ct);
-            foreach (var r in TocService.Parse<TableTitle>(reply) ?? [])
+            foreach (var r in ModelReplyJson.Read<List<TableTitle>>(reply, '[', ']') ?? [])
                 if (r.I >= 0 && r.I < batch.Length && !string.IsNullOrWhiteSpace(r.Title))
                     titles[(batch[r.I].Chunk, batch[r.I].Start)] = r.Title.Trim();
         }

@@ -23,11 +23,9 @@ public class TocService
     private sealed record Segment(string? Title, string? Summary, int StartChunk, int EndChunk);
     private sealed record SectionSummary(int I, string? Summary);
 
-    /// <summary>Throws when the chat model cannot be made ready; <see cref="Outline"/> needs no model.</summary>
+    /// <summary>Needs the chat model ready; <see cref="Outline"/> needs no model.</summary>
     public async Task<List<TocEntry>> BuildAsync(IReadOnlyList<NotebookChunk> chunks, CancellationToken ct = default)
     {
-        if (!await _ai.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The local AI model is not available, so no table of contents can be written. Choose a chat model in Settings.");
         if (chunks.Count == 0) return [];
         var toc = FromHeadings(chunks) ?? await SegmentAsync(chunks, ct) ?? EvenSplit(chunks);
         await SummariseAsync(toc, chunks, ct);
@@ -58,7 +56,7 @@ public class TocService
         var excerpt = Math.Max(60, _ai.MaxChunkCharacters / chunks.Count);
         var prompt = string.Join("\n\n", chunks.Select((c, i) => $"[{i}] {Cut(c.Text, excerpt)}"));
         var reply = await _ai.GenerateAsync(prompt, TocPrompts.SegmentChunksInstruction(chunks.Count - 1), ct: ct);
-        var segments = Parse<Segment>(reply)?.Where(s => !string.IsNullOrWhiteSpace(s.Title))
+        var segments = ModelReplyJson.Read<List<Segment>>(reply, '[', ']')?.Where(s => !string.IsNullOrWhiteSpace(s.Title))
             .OrderBy(s => s.StartChunk).ToList();
         if (segments is not { Count: > 0 }) return null;
 
@@ -100,16 +98,9 @@ public class TocService
             var prompt = string.Join("\n\n", batch.Select((e, i) => $"[{i}] {e.Title}\n" + Cut(string.Join("\n",
                 chunks.Where(c => c.Position >= e.FirstPosition && c.Position <= e.LastPosition).Select(c => c.Text)), excerpt)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.SummariseSectionsInstruction, ct: ct);
-            foreach (var s in Parse<SectionSummary>(reply) ?? [])
+            foreach (var s in ModelReplyJson.Read<List<SectionSummary>>(reply, '[', ']') ?? [])
                 if (s.I >= 0 && s.I < batch.Length && !string.IsNullOrWhiteSpace(s.Summary)) batch[s.I].Summary = s.Summary.Trim();
         }
-    }
-
-    /// <summary>The JSON array in a model reply, ignoring any text around it; null when there is none.</summary>
-    internal static List<T>? Parse<T>(string reply)
-    {
-        int start = reply.IndexOf('['), end = reply.LastIndexOf(']');
-        return start >= 0 && end > start ? AppJson.TryDeserialize<List<T>>(reply[start..(end + 1)]) : null;
     }
 
     internal static string Cut(string text, int max) => text.Length > max ? text[..max].TrimEnd() + "…" : text;
