@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using LearningUtils.Core.AI;
 using LearningUtils.Core.Citations;
@@ -10,47 +7,7 @@ namespace LearningUtils.Core.Tests;
 
 public class CitationTests
 {
-    // One loopback listener for the class; each test serves its pages under its own paths.
-    private static readonly Dictionary<string, string> Pages = new();
-    private static readonly Lazy<string> Site = new(StartSite);
-
-    private static string StartSite()
-    {
-        var listener = new HttpListener();
-        var url = $"http://127.0.0.1:{FreePort()}/";
-        listener.Prefixes.Add(url);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var ctx = await listener.GetContextAsync();
-                string? html;
-                lock (Pages) Pages.TryGetValue(ctx.Request.Url!.AbsolutePath, out html);
-                ctx.Response.StatusCode = html is null ? 404 : 200;
-                ctx.Response.ContentType = "text/html; charset=utf-8";
-                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(html ?? "not found"));
-                ctx.Response.Close();
-            }
-        });
-        return url;
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private static string Serve(string head)
-    {
-        var path = "/" + Guid.NewGuid().ToString("N");
-        lock (Pages) Pages[path] = $"<!DOCTYPE html><html><head>{head}</head><body><p>Body</p></body></html>";
-        return Site.Value + path[1..];
-    }
+    private static Site Page(string head) => new($"<!DOCTYPE html><html><head>{head}</head><body><p>Body</p></body></html>");
 
     private static CitationSourceInput Url(string url) => new() { Type = CitationSourceType.Url, Url = url, Text = "" };
 
@@ -101,9 +58,9 @@ public class CitationTests
         string head, string title, string authors, string? site, string? date)
     {
         await using var sp = await TestServices.BuildAsync();
-        var url = Serve(head);
-        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(Url(url));
-        Assert.Equal((title, authors, site, date, url), (m.Title, string.Join("|", m.Authors), m.Site, m.Published?.ToString("yyyy-MM-dd"), m.Url));
+        using var page = Page(head);
+        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(Url(page.Url));
+        Assert.Equal((title, authors, site, date, page.Url), (m.Title, string.Join("|", m.Authors), m.Site, m.Published?.ToString("yyyy-MM-dd"), m.Url));
         Assert.Equal(DateOnly.FromDateTime(DateTime.Now), m.Accessed);
         Assert.Null(m.Note);
     }
@@ -117,8 +74,8 @@ public class CitationTests
     public async Task The_published_date_keeps_only_as_much_as_the_page_gives(string raw, string? date, DatePrecision precision)
     {
         await using var sp = await TestServices.BuildAsync();
-        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(
-            Url(Serve($"""<meta name="citation_publication_date" content="{raw}">""")));
+        using var page = Page($"""<meta name="citation_publication_date" content="{raw}">""");
+        var m = await sp.GetRequiredService<CitationService>().GetMetadataAsync(Url(page.Url));
         Assert.Equal((date, precision), (m.Published?.ToString("yyyy-MM-dd"), m.DatePrecision));
     }
 
@@ -130,7 +87,7 @@ public class CitationTests
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(async () =>
         {
             await foreach (var _ in sp.GetRequiredService<CitationGenerationService>().GenerateStreamAsync(
-                [Url(Serve(Plain))], CitationStyle.Apa, null, null, statuses.Add)) { }
+                [Url("http://127.0.0.1:9/")], CitationStyle.Apa, null, null, statuses.Add)) { }
         });
         Assert.Contains("model", ex.Message);
         Assert.Empty(statuses);
@@ -141,7 +98,8 @@ public class CitationTests
     {
         await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
         var gen = sp.GetRequiredService<CitationGenerationService>();
-        List<CitationSourceInput> sources = [Url(Serve(Cit)), Url(Serve(Og + Ld)),
+        using Site cit = Page(Cit), og = Page(Og + Ld);
+        List<CitationSourceInput> sources = [Url(cit.Url), Url(og.Url),
             new() { Type = CitationSourceType.Text, Url = "", Text = "\n  Notes on River Deltas\nSediment builds up where rivers meet the sea." }];
         var results = new List<List<string>>();
         foreach (var style in new[] { CitationStyle.Apa, CitationStyle.Ieee })
@@ -167,7 +125,8 @@ public class CitationTests
         await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
         var model = new RecordingProvider(sp.GetRequiredService<IAIProvider>());
         var gen = new CitationGenerationService(sp.GetRequiredService<CitationService>(), model);
-        var (_, _, entries) = await Generate(gen, [Url(Serve(Cit))], CitationStyle.Mla, "Prefer British spelling.", "Add the DOI if given.");
+        using var page = Page(Cit);
+        var (_, _, entries) = await Generate(gen, [Url(page.Url)], CitationStyle.Mla, "Prefer British spelling.", "Add the DOI if given.");
         Assert.StartsWith("You write bibliography entries in MLA 9 style.", model.Instructions);
         Assert.EndsWith("\nPrefer British spelling.", model.Instructions);
         Assert.EndsWith("\n\nAdditional instructions: Add the DOI if given.", model.Prompt);
@@ -178,9 +137,10 @@ public class CitationTests
     public async Task An_unreachable_or_malformed_url_still_gets_an_entry_and_a_status_note()
     {
         await using var sp = await TestServices.BuildWithEngineAsync(embeddings: false);
-        var dead = $"http://127.0.0.1:{FreePort()}/gone";
+        const string dead = "http://127.0.0.1:9/gone";
+        using var page = Page(Cit);
         var (_, statuses, entries) = await Generate(sp.GetRequiredService<CitationGenerationService>(),
-            [Url(dead), Url("www.example.org/page"), Url(Serve(Cit))], CitationStyle.Apa);
+            [Url(dead), Url("www.example.org/page"), Url(page.Url)], CitationStyle.Apa);
         Assert.Contains(statuses, s => s.StartsWith("Source 1: The page could not be fetched"));
         Assert.Contains(statuses, s => s.StartsWith("Source 2: The page could not be fetched"));
         Assert.Equal(3, entries.Count);
