@@ -29,7 +29,7 @@ public class AIService
     public async Task<QueryIntent> ClassifyIntentAsync(string question, IReadOnlyList<(string Role, string Content)> history, CancellationToken ct = default)
     {
         var raw = await GenerateAsync(Transcript(question, history), RetrievalPrompts.IntentClassifierInstruction, ct);
-        var dto = ParseJson<IntentJson>(raw, '{', '}');
+        var dto = ModelReplyJson.Read<IntentJson>(raw, '{', '}');
         if (dto is null)
         {
             _logger.LogWarning("Intent output did not parse: {Output}", raw);
@@ -70,7 +70,7 @@ public class AIService
         for (var i = 0; i < passages.Count; i++)
             prompt.Append('[').Append(i).Append("] ").AppendLine(Cut(passages[i], cap).ReplaceLineEndings(" "));
         var raw = await GenerateAsync(prompt.ToString(), RetrievalPrompts.RerankInstruction(keepTop), ct);
-        var indices = ParseJson<List<int>>(raw, '[', ']');
+        var indices = ModelReplyJson.Read<List<int>>(raw, '[', ']');
         if (indices is null) _logger.LogWarning("Rerank output did not parse: {Output}", raw);
         // The caller indexes its pool with these, so out-of-range picks must never reach it.
         return indices?.Where(i => i >= 0 && i < passages.Count).Distinct().ToList();
@@ -80,7 +80,7 @@ public class AIService
     public async Task<string> ChatAsync(IReadOnlyList<ChatContextChunk> chunks, IReadOnlyList<(string Role, string Content)> history, string question,
         QueryIntent intent, Action<ChatPhase>? onPhase, Action<string>? onProgress, CancellationToken ct = default)
     {
-        await EnsureReadyAsync(ct);
+        await _provider.RequireReadyAsync(ct);
         var language = _settings.PreferredLanguage;
         var texts = chunks.Select(c => c.Text).ToList();
         var corpus = Corpus(chunks, texts);
@@ -108,15 +108,9 @@ public class AIService
         return ChatResponseSanitizer.HasVisibleText(answer) ? answer : ChatPrompts.EmptyAnswerFallback();
     }
 
-    private async Task EnsureReadyAsync(CancellationToken ct)
-    {
-        if (!await _provider.EnsureReadyAsync(ct))
-            throw new InvalidOperationException("The local AI model is not ready. Choose a chat model in Settings → Manage models.");
-    }
-
     private async Task<string> GenerateAsync(string prompt, string instructions, CancellationToken ct)
     {
-        await EnsureReadyAsync(ct);
+        await _provider.RequireReadyAsync(ct);
         return ChatResponseSanitizer.Clean(await _provider.GenerateAsync(prompt, instructions, null, ct));
     }
 
@@ -145,14 +139,6 @@ public class AIService
     }
 
     private static string Cut(string s, int max) => s.Length > max ? s[..max] + "…" : s;
-
-    /// <summary>Reads the outermost JSON value, so code fences or a preamble around it do no harm.</summary>
-    private static T? ParseJson<T>(string raw, char open, char close) where T : class
-    {
-        var start = raw.IndexOf(open);
-        var end = raw.LastIndexOf(close);
-        return start >= 0 && end > start ? AppJson.TryDeserialize<T>(raw[start..(end + 1)]) : null;
-    }
 
     private sealed record IntentJson(QueryKind? Kind, QueryDepth? Depth, QueryFormat? Format, List<string>? Parts);
 }
