@@ -68,7 +68,7 @@ public class AIService
         var cap = Math.Max(200, _provider.MaxChunkCharacters / Math.Max(1, passages.Count));
         var prompt = new StringBuilder($"Question: {question}\n\nCandidates:\n");
         for (var i = 0; i < passages.Count; i++)
-            prompt.Append('[').Append(i).Append("] ").AppendLine(Cut(passages[i], cap).ReplaceLineEndings(" "));
+            prompt.Append('[').Append(i).Append("] ").AppendLine(PromptHelpers.Cut(passages[i], cap).ReplaceLineEndings(" "));
         var raw = await GenerateAsync(prompt.ToString(), RetrievalPrompts.RerankInstruction(keepTop), ct);
         var indices = ModelReplyJson.Read<List<int>>(raw, '[', ']');
         if (indices is null) _logger.LogWarning("Rerank output did not parse: {Output}", raw);
@@ -119,7 +119,7 @@ public class AIService
     {
         if (history.Count == 0) return question;
         var sb = new StringBuilder("Conversation:\n");
-        foreach (var (role, content) in history) sb.Append(role).Append(": ").AppendLine(Cut(content, HistoryEntryCap).ReplaceLineEndings(" "));
+        foreach (var (role, content) in history) sb.Append(role).Append(": ").AppendLine(PromptHelpers.Cut(content, HistoryEntryCap).ReplaceLineEndings(" "));
         return sb.Append("\nQuestion: ").Append(question).ToString();
     }
 
@@ -137,8 +137,6 @@ public class AIService
         }
         return sb.ToString().TrimEnd();
     }
-
-    private static string Cut(string s, int max) => s.Length > max ? s[..max] + "…" : s;
 
     private sealed record IntentJson(QueryKind? Kind, QueryDepth? Depth, QueryFormat? Format, List<string>? Parts);
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using AngleSharp.Dom;
 using AngleSharp.Html.Parser;
+using LearningUtils.Core.Prompts;
 
 namespace LearningUtils.Core.Citations;
 
@@ -143,10 +144,8 @@ public class CitationService
         return new()
         {
             Type = CitationSourceType.Text,
-            Title = lines.Count > 0 ? Cut(lines[0], 200) : null,
-            Excerpt = lines.Count > 0 ? Cut(string.Join("\n", lines), 600) : null,
+            Title = lines.Count > 0 ? PromptHelpers.Cut(lines[0], 200) : null,
+            Excerpt = lines.Count > 0 ? PromptHelpers.Cut(string.Join("\n", lines), 600) : null,
         };
     }
-
-    private static string Cut(string s, int max) => s.Length <= max ? s : s[..max].TrimEnd() + "…";
 }

@@ -40,7 +40,7 @@ public class TableTitleService
                 (t.Chunk.SectionKey is { } section ? $"Section: {section}\n" : "") +
                 // Extractors leave a blank line above a table, so the caption is the nearest line with text.
                 (t.Lines.Take(t.Start).LastOrDefault(l => l.Trim().Length > 0) is { } caption ? $"Caption: {caption}\n" : "") +
-                TocService.Cut(string.Join("\n", t.Lines.Skip(t.Start).TakeWhile(IsRow)), MaxTableChars)));
+                PromptHelpers.Cut(string.Join("\n", t.Lines.Skip(t.Start).TakeWhile(IsRow)), MaxTableChars)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.TableTitlesInstruction, ct: ct);
             foreach (var r in ModelReplyJson.Read<List<TableTitle>>(reply, '[', ']') ?? [])
                 if (r.I >= 0 && r.I < batch.Length && !string.IsNullOrWhiteSpace(r.Title))

@@ -22,4 +22,7 @@ public static class PromptHelpers
     /// <summary>Appends "\n" + <paramref name="custom"/> when <paramref name="custom"/> is non-whitespace.</summary>
     public static string AppendingCustomSystemPrompt(string basePrompt, string custom)
         => !string.IsNullOrWhiteSpace(custom) ? basePrompt + "\n" + custom : basePrompt;
+
+    /// <summary>At most <paramref name="max"/> characters of <paramref name="text"/>, with "…" where it was cut.</summary>
+    public static string Cut(string text, int max) => text.Length > max ? text[..max].TrimEnd() + "…" : text;
 }
