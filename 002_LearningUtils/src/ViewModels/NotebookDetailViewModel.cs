@@ -110,9 +110,9 @@ public partial class NotebookDetailViewModel : ObservableObject
         var pattern = string.Join(";", extensions.Select(e => "*" + e));
         var dialog = new OpenFileDialog { Multiselect = true, Filter = $"Documents ({pattern})|{pattern}" };
         if (dialog.ShowDialog() != true) return;
-        // All rows show at once; files are ingested one after another.
+        // All rows show at once; files are ingested one after another, skipping rows removed while they wait.
         var queued = dialog.FileNames.Select(path => (path, item: AddRow(Path.GetFileName(path)))).ToList();
-        foreach (var (path, item) in queued)
+        foreach (var (path, item) in queued.Where(q => Files.Contains(q.item)))
             await IngestAsync(item, async (ingestion, status) =>
                 await ingestion.AddFileAsync(_notebookId, Path.GetFileName(path), await File.ReadAllBytesAsync(path), status));
     }
