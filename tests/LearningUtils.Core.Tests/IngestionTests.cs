@@ -34,8 +34,8 @@ public class IngestionTests
                 "Plants turn light into sugar.", TocOrigin.Heading),
             ("essay.docx", Docx("Enzymes speed up reactions.", "Each enzyme fits one substrate."), "Enzymes speed up reactions.", TocOrigin.Generated),
             ("deck.pptx", Pptx(("Genes", "DNA carries genes."), ("Proteins", "Ribosomes build proteins.")), "Ribosomes build proteins.", TocOrigin.Heading),
-            ("memo.rtf", Encoding.UTF8.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Osmosis moves water.\par Diffusion moves solutes.}"),
-                "Osmosis moves water.", TocOrigin.Generated),
+            ("memo.rtf", Encoding.UTF8.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Osmosis moves water.\par Diffusion moves solutes na\u239\'efvely.}"),
+                "Diffusion moves solutes naïvely.", TocOrigin.Generated),
             ("paper.pdf", Pdf((72, 700, "Mitosis splits one cell into two.")), "Mitosis splits one cell into two.", TocOrigin.Generated),
         };
         var steps = new Steps();

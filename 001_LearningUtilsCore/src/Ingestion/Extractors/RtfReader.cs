@@ -182,9 +182,13 @@ public sealed class RtfReader : ITextExtractor
                         var codePoint = negative ? 65536 - number : number;
                         output.Append((char)(codePoint & 0xFFFF));
                     }
-                    // Only a plain fallback character is skipped; an escape, a group brace or the
-                    // end of input is left alone.
-                    if (i < rtf.Length && rtf[i] is not ('\\' or '{' or '}'))
+                    // The fallback is a plain character or a \'hh hex escape, and is skipped; any
+                    // other escape, a group brace or the end of input is left alone.
+                    if (i + 3 < rtf.Length && rtf[i] == '\\' && rtf[i + 1] == '\'')
+                    {
+                        i += 4;
+                    }
+                    else if (i < rtf.Length && rtf[i] is not ('\\' or '{' or '}'))
                     {
                         i++;
                     }
