@@ -15,8 +15,12 @@ public static class AcceleratorInfo
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_VideoController");
-            foreach (var obj in searcher.Get())
+            // The collection and each object hold COM references, released here and not at
+            // finalization.
+            using var results = searcher.Get();
+            foreach (var obj in results)
             {
+                using var item = obj;
                 var name = obj["Name"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(name))
                     names.Add(name.Trim());
@@ -69,8 +73,9 @@ public static class AcceleratorInfo
 
     public static string? ActiveDeviceName(string deviceLog)
     {
-        // Named backend, e.g. "Vulkan0: NVIDIA GeForce RTX 5060 Ti (12227 MiB, ...) |".
-        var named = Regex.Match(deviceLog, @"(?:Vulkan|CUDA|SYCL|Metal)\d*\s*:\s*([^(\n]+?)\s*\(", RegexOptions.IgnoreCase);
+        // Named backend, e.g. "Vulkan0: NVIDIA GeForce RTX 5060 Ti (12227 MiB, ...) |". The word
+        // boundary keeps it from matching inside the "ggml_vulkan:" prefix read below.
+        var named = Regex.Match(deviceLog, @"\b(?:Vulkan|CUDA|SYCL|Metal)\d*\s*:\s*([^(\n]+?)\s*\(", RegexOptions.IgnoreCase);
         if (named.Success)
             return named.Groups[1].Value.Trim();
 

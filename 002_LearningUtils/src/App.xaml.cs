@@ -205,12 +205,14 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host != null)
         {
-            // The host is stopped and disposed before the base exit handling runs.
-            await _host.StopAsync();
+            // The host is stopped and disposed before the base exit handling runs. The stop is
+            // waited for, not awaited: the dispatcher is shutting down and would never resume an
+            // await. It runs off the UI thread so nothing in it can wait for the dispatcher.
+            Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
 

@@ -23,6 +23,18 @@ public sealed class CitationTextBlock : TextBlock
     public CitationTextBlock()
     {
         FontSize = 14;  // 与笔记本问答的 Markdown 气泡一致
+        // The Sources collection is watched only while loaded, so a collection that outlives this
+        // block does not keep it alive; a reload watches it again and catches up.
+        Loaded += (_, _) =>
+        {
+            if (Sources is INotifyCollectionChanged col)
+            {
+                col.CollectionChanged -= OnSourcesCollectionChanged;
+                col.CollectionChanged += OnSourcesCollectionChanged;
+            }
+            Rebuild();
+        };
+        Unloaded += (_, _) => { if (Sources is INotifyCollectionChanged col) col.CollectionChanged -= OnSourcesCollectionChanged; };
     }
 
     public static readonly DependencyProperty CitationTextProperty = DependencyProperty.Register(
@@ -71,10 +83,9 @@ public sealed class CitationTextBlock : TextBlock
         int cursor = 0;
         foreach (Match m in CiteRe.Matches(text))
         {
-            // A number with no matching source stays plain text, because cursor is not advanced
-            // and the match is copied with the next gap. The pattern allows digit runs too long
-            // for int, which int.Parse rejects.
-            if (!byIndex.TryGetValue(int.Parse(m.Groups[1].Value), out var source)) continue;
+            // A number with no matching source, or a digit run too long for int, stays plain
+            // text, because cursor is not advanced and the match is copied with the next gap.
+            if (!int.TryParse(m.Groups[1].Value, out var index) || !byIndex.TryGetValue(index, out var source)) continue;
 
             if (m.Index > cursor)
                 Inlines.Add(new Run(text.Substring(cursor, m.Index - cursor)));

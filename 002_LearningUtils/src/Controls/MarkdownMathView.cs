@@ -89,9 +89,28 @@ public sealed class MarkdownMathView : UserControl
         Loaded += (_, _) => { if (IsVisible) StartCore(); };
         IsVisibleChanged += (_, e) => { if (e.NewValue is bool on && on) StartCore(); };
 
-        // Watch WPF-UI Appearance for theme changes and re-tint the embedded page in place.
+        // Watch WPF-UI Appearance for theme changes and re-tint the embedded page in place. The
+        // theme and Sources subscriptions are dropped on unload and taken again on each load,
+        // catching up with what changed in between.
         ApplicationThemeManager.Changed += OnAppThemeChanged;
-        Unloaded += (_, _) => ApplicationThemeManager.Changed -= OnAppThemeChanged;
+        Loaded += (_, _) =>
+        {
+            ApplicationThemeManager.Changed -= OnAppThemeChanged;
+            ApplicationThemeManager.Changed += OnAppThemeChanged;
+            ApplyColorScheme();
+            if (Sources is System.Collections.Specialized.INotifyCollectionChanged nc)
+            {
+                nc.CollectionChanged -= OnSourcesCollectionChanged;
+                nc.CollectionChanged += OnSourcesCollectionChanged;
+                QueueRender();
+            }
+        };
+        Unloaded += (_, _) =>
+        {
+            ApplicationThemeManager.Changed -= OnAppThemeChanged;
+            if (Sources is System.Collections.Specialized.INotifyCollectionChanged nc)
+                nc.CollectionChanged -= OnSourcesCollectionChanged;
+        };
     }
 
     private static Task<CoreWebView2Environment> GetEnvironmentAsync()
@@ -215,12 +234,14 @@ public sealed class MarkdownMathView : UserControl
         // Clears any height taken from the page, so the plain text block sizes to its own text.
         ClearValue(HeightProperty);
         _root.Children.Clear();
-        _root.Children.Add(new TextBlock
+        var plain = new TextBlock
         {
-            Text = Markdown ?? "",
             TextWrapping = TextWrapping.Wrap,
             FontSize = 14
-        });
+        };
+        // Bound rather than copied, so Markdown that changes later (streamed text) still shows.
+        plain.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Markdown)) { Source = this });
+        _root.Children.Add(plain);
     }
 
     private async Task EnsureCoreAsync()

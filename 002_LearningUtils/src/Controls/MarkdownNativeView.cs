@@ -24,7 +24,7 @@ namespace LearningUtils.Controls;
 /// <summary>
 /// Native Markdown → WPF renderer built on a Markdig pipeline (pipe tables, emphasis extras, auto links).
 /// Supports headings, paragraphs, lists, block quotes, pipe tables, code blocks, horizontal rules,
-/// bold/italic/strike/inline code and links; inline images render as their title text. Inline
+/// bold/italic/strike, sub- and superscript, inserted and marked text, inline code and links; inline images render as their title text. Inline
 /// <c>[1]</c>–<c>[n]</c> citations render as accent links that show the cited source on click.
 /// </summary>
 public sealed class MarkdownNativeView : ContentControl
@@ -73,6 +73,8 @@ public sealed class MarkdownNativeView : ContentControl
     /// </summary>
     private static readonly Regex CiteProtect = new(@"\[(\d+)\](?!\()", RegexOptions.Compiled);
     private static readonly Regex CiteSentinel = new(CiteOpen + @"(\d+)" + CiteClose, RegexOptions.Compiled);
+    /// <summary>A reference-link definition such as "[1]: https://…"; its numeric label is a link, not a citation.</summary>
+    private static readonly Regex LinkDefinition = new(@"^ {0,3}\[(\d+)\]:", RegexOptions.Compiled | RegexOptions.Multiline);
 
     private static readonly MarkdownPipeline Pipeline =
         new MarkdownPipelineBuilder()
@@ -88,12 +90,27 @@ public sealed class MarkdownNativeView : ContentControl
         FontSize = 14;
         // A rebuild also runs on load and whenever the view becomes visible. The brush lookups
         // then pick up the theme resources current at that moment.
-        Loaded += (_, _) => Rebuild();
+        Loaded += (_, _) =>
+        {
+            // The Sources collection is watched only while loaded, so a collection that outlives
+            // this view does not keep it alive.
+            if (Sources is System.Collections.Specialized.INotifyCollectionChanged nc)
+            {
+                nc.CollectionChanged -= OnSourcesCollectionChanged;
+                nc.CollectionChanged += OnSourcesCollectionChanged;
+            }
+            Rebuild();
+        };
+        Unloaded += (_, _) => { if (Sources is System.Collections.Specialized.INotifyCollectionChanged nc) nc.CollectionChanged -= OnSourcesCollectionChanged; };
         IsVisibleChanged += (_, e) => { if (e.NewValue is true) Rebuild(); };
     }
 
     private static string Protect(string md)
-        => CiteProtect.Replace(md, m => CiteOpen + m.Groups[1].Value + CiteClose);
+    {
+        // Labels that have a link definition are left for Markdig to parse as reference links.
+        var defined = LinkDefinition.Matches(md).Select(d => d.Groups[1].Value).ToHashSet();
+        return CiteProtect.Replace(md, m => defined.Contains(m.Groups[1].Value) ? m.Value : CiteOpen + m.Groups[1].Value + CiteClose);
+    }
 
     /// <summary>
     /// Skips the regex whenever no opening sentinel is present. Code spans, code blocks and unknown
@@ -247,9 +264,14 @@ public sealed class MarkdownNativeView : ContentControl
             case EmphasisInline em:
             {
                 var span = new Span();
-                // A "~" delimiter means strikethrough whatever its count. For other delimiters, 2
-                // or more ("**") means bold and 1 means italic.
-                if (em.DelimiterChar == '~') { span.TextDecorations = TextDecorations.Strikethrough; }
+                // The emphasis extras: "~~" strikethrough, "~" subscript, "^" superscript, "++"
+                // inserted and "==" marked. For "*" and "_", 2 or more ("**") means bold and 1
+                // means italic.
+                if (em.DelimiterChar == '~' && em.DelimiterCount >= 2) { span.TextDecorations = TextDecorations.Strikethrough; }
+                else if (em.DelimiterChar == '~') span.BaselineAlignment = BaselineAlignment.Subscript;
+                else if (em.DelimiterChar == '^') span.BaselineAlignment = BaselineAlignment.Superscript;
+                else if (em.DelimiterChar == '+') span.TextDecorations = TextDecorations.Underline;
+                else if (em.DelimiterChar == '=') span.Background = Brush("SystemFillColorCautionBackgroundBrush", Brushes.Yellow);
                 else if (em.DelimiterCount >= 2) span.FontWeight = FontWeights.Bold;
                 else span.FontStyle = FontStyles.Italic;
                 foreach (var child in em) AppendInline(span.Inlines, child, cites);
@@ -316,10 +338,9 @@ public sealed class MarkdownNativeView : ContentControl
         foreach (Match m in CiteSentinel.Matches(text))
         {
             if (m.Index > last) target.Add(new Run(text[last..m.Index]));
-            // The sentinel regex only captures digits, but a very long run of digits still
-            // overflows int and makes Parse throw.
-            int k = int.Parse(m.Groups[1].Value);
-            if (cites.TryGetValue(k, out var src))
+            // The sentinel regex only captures digits; a run too long for int is no source index
+            // and stays plain text.
+            if (int.TryParse(m.Groups[1].Value, out var k) && cites.TryGetValue(k, out var src))
             {
                 // Falls back to the control's own Foreground when the theme has no accent brush.
                 // TextDecorations is null so the citation shows no underline.
@@ -329,7 +350,7 @@ public sealed class MarkdownNativeView : ContentControl
                 link.Click += (_, _) => CitationPopover.Show(captured, null);
                 target.Add(link);
             }
-            else target.Add(new Run($"[{k}]"));
+            else target.Add(new Run($"[{m.Groups[1].Value}]"));
             last = m.Index + m.Length;
         }
         // Appends whatever text follows the last citation. When there are no matches at all, this

@@ -52,7 +52,12 @@ public partial class CitationsPage : Page
         Apply();
         // Each resize defers Apply to Loaded priority so the body's position is re-read only after
         // the new layout has run.
-        window.SizeChanged += (_, _) => Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
+        System.Windows.SizeChangedEventHandler onResize = (_, _) => Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
+        window.SizeChanged += onResize;
+        // Released when the page unloads, so the window keeps no page alive; the next Loaded
+        // subscribes again.
+        void Release(object sender, System.Windows.RoutedEventArgs e) { window.SizeChanged -= onResize; Unloaded -= Release; }
+        Unloaded += Release;
         Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 

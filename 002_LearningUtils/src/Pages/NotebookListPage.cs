@@ -45,7 +45,12 @@ public partial class NotebookListPage : Page
             }
         }
         Apply();
-        window.SizeChanged += (_, _) => Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
+        System.Windows.SizeChangedEventHandler onResize = (_, _) => Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
+        window.SizeChanged += onResize;
+        // Released when the page unloads, so the window keeps no page alive; the next Loaded
+        // subscribes again.
+        void Release(object sender, System.Windows.RoutedEventArgs e) { window.SizeChanged -= onResize; Unloaded -= Release; }
+        Unloaded += Release;
         Dispatcher.BeginInvoke(Apply, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 

@@ -48,6 +48,10 @@ public partial class ModelsViewModel : ObservableObject
         AutoGpuLayers = _settings.Llama.AutoGpuLayers;
         FlashAttention = _settings.Llama.FlashAttention;
         GpuLayers = _settings.Llama.GpuLayerCount;
+        // Saved pooling and prefix choices start the pickers, so a later download keeps them.
+        var saved = UserModelSettingsStore.Load(_settings.DataFolder);
+        if (!string.IsNullOrWhiteSpace(saved.EmbeddingPoolingType)) SelectedPooling = saved.EmbeddingPoolingType;
+        if (saved.UseE5Prefixes is { } useE5Prefixes) UseE5Prefixes = useE5Prefixes;
         GpuInfo = _host.LogText;
         // The host may raise Updated off the UI thread, so the log text is marshalled through the
         // dispatcher; the null check covers events arriving when no WPF application is running.
