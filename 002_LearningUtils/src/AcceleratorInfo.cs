@@ -21,7 +21,7 @@ public static class AcceleratorInfo
             foreach (var obj in results)
             {
                 using var item = obj;
-                var name = obj["Name"]?.ToString();
+                var name = item["Name"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(name))
                     names.Add(name.Trim());
             }

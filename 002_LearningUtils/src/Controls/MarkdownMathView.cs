@@ -90,9 +90,8 @@ public sealed class MarkdownMathView : UserControl
         IsVisibleChanged += (_, e) => { if (e.NewValue is bool on && on) StartCore(); };
 
         // Watch WPF-UI Appearance for theme changes and re-tint the embedded page in place. The
-        // theme and Sources subscriptions are dropped on unload and taken again on each load,
-        // catching up with what changed in between.
-        ApplicationThemeManager.Changed += OnAppThemeChanged;
+        // theme and Sources subscriptions are taken on each load and dropped on unload, catching
+        // up with what changed in between.
         Loaded += (_, _) =>
         {
             ApplicationThemeManager.Changed -= OnAppThemeChanged;

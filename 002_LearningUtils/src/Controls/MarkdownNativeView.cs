@@ -24,8 +24,9 @@ namespace LearningUtils.Controls;
 /// <summary>
 /// Native Markdown → WPF renderer built on a Markdig pipeline (pipe tables, emphasis extras, auto links).
 /// Supports headings, paragraphs, lists, block quotes, pipe tables, code blocks, horizontal rules,
-/// bold/italic/strike, sub- and superscript, inserted and marked text, inline code and links; inline images render as their title text. Inline
-/// <c>[1]</c>–<c>[n]</c> citations render as accent links that show the cited source on click.
+/// bold/italic/strike, sub- and superscript, inserted and marked text, inline code and links; inline
+/// images render as their title text. Inline <c>[1]</c>–<c>[n]</c> citations render as accent links
+/// that show the cited source on click.
 /// </summary>
 public sealed class MarkdownNativeView : ContentControl
 {

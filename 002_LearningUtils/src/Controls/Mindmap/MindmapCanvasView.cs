@@ -80,15 +80,14 @@ public sealed class MindmapCanvasView : UserControl
         // Until the first successful Fit, every size change or load retries it, because Fit does
         // nothing while the viewport has zero width.
         _viewport.SizeChanged += (_, _) => { if (!_fitted) Fit(); };
-        // Unsubscribe on unload so the static palette event does not keep this view alive; each
-        // load subscribes again, removing first so the handler is attached once.
+        // Subscribed on each load and unsubscribed on unload, so the static palette event does not
+        // keep this view alive; removing first keeps the handler attached once.
         Loaded += (_, _) =>
         {
             MindmapPalette.ActiveChanged -= OnPaletteChanged;
             MindmapPalette.ActiveChanged += OnPaletteChanged;
             if (!_fitted) Fit();
         };
-        MindmapPalette.ActiveChanged += OnPaletteChanged;
         Unloaded += (_, _) => MindmapPalette.ActiveChanged -= OnPaletteChanged;
     }
 
