@@ -1,5 +1,5 @@
 // Part of the llama-server stand-in (see Program.cs): recognises which of LearningUtils' own instructions
-// (001_LearningUtilsCore/src/Prompts) a chat request carries and computes the reply in the format that
+// (LearningUtils.Core/src/Prompts) a chat request carries and computes the reply in the format that
 // instruction demands, from the words and sentences of the request itself. Nothing here is a canned answer.
 using System.Text;
 using System.Text.RegularExpressions;
