@@ -53,8 +53,8 @@ public class TocService
 
     private async Task<List<TocEntry>?> SegmentAsync(IReadOnlyList<NotebookChunk> chunks, CancellationToken ct)
     {
-        var excerpt = Math.Max(60, _ai.MaxChunkCharacters / chunks.Count);
-        var prompt = string.Join("\n\n", chunks.Select((c, i) => $"[{i}] {PromptHelpers.Cut(c.Text, excerpt)}"));
+        var excerptChars = Math.Max(60, _ai.MaxChunkCharacters / chunks.Count);
+        var prompt = string.Join("\n\n", chunks.Select((c, i) => $"[{i}] {PromptHelpers.Cut(c.Text, excerptChars)}"));
         var reply = await _ai.GenerateAsync(prompt, TocPrompts.SegmentChunksInstruction(chunks.Count - 1), ct: ct);
         var segments = ModelReplyJson.Read<List<Segment>>(reply, '[', ']')?.Where(s => !string.IsNullOrWhiteSpace(s.Title))
             .OrderBy(s => s.StartChunk).ToList();
@@ -94,9 +94,9 @@ public class TocService
     {
         foreach (var batch in toc.Where(e => string.IsNullOrWhiteSpace(e.Summary)).Chunk(SummaryBatch))
         {
-            var excerpt = _ai.MaxChunkCharacters / batch.Length;
+            var excerptChars = _ai.MaxChunkCharacters / batch.Length;
             var prompt = string.Join("\n\n", batch.Select((e, i) => $"[{i}] {e.Title}\n" + PromptHelpers.Cut(string.Join("\n",
-                chunks.Where(c => c.Position >= e.FirstPosition && c.Position <= e.LastPosition).Select(c => c.Text)), excerpt)));
+                chunks.Where(c => c.Position >= e.FirstPosition && c.Position <= e.LastPosition).Select(c => c.Text)), excerptChars)));
             var reply = await _ai.GenerateAsync(prompt, TocPrompts.SummariseSectionsInstruction, ct: ct);
             foreach (var s in ModelReplyJson.Read<List<SectionSummary>>(reply, '[', ']') ?? [])
                 if (s.I >= 0 && s.I < batch.Length && !string.IsNullOrWhiteSpace(s.Summary)) batch[s.I].Summary = s.Summary.Trim();

@@ -92,9 +92,9 @@ public class NotebookRepository
     public async Task<(int Messages, int Artifacts)> GetSessionCountsAsync(Guid sessionId, CancellationToken ct = default)
     {
         // These are two separate queries, so the counts can differ if rows change between them.
-        var m = await _db.Messages.CountAsync(m => m.SessionId == sessionId, ct);
-        var a = await _db.Artifacts.CountAsync(a => a.SessionId == sessionId, ct);
-        return (m, a);
+        var messageCount = await _db.Messages.CountAsync(m => m.SessionId == sessionId, ct);
+        var artifactCount = await _db.Artifacts.CountAsync(a => a.SessionId == sessionId, ct);
+        return (messageCount, artifactCount);
     }
 
     // ==================== Artifacts (per-session saved objects) ====================
@@ -182,7 +182,7 @@ public class NotebookRepository
         // again. The tracked entities are not refreshed, so any loaded messages still show old
         // values.
         await _db.Messages.Where(m => m.NotebookId == notebookId)
-            .ExecuteUpdateAsync(s => s.SetProperty(m => m.SessionId, (Guid?)session.Id)
+            .ExecuteUpdateAsync(s => s.SetProperty(m => m.SessionId, session.Id)
                                       .SetProperty(m => m.NotebookId, (Guid?)null), ct);
     }
 }

@@ -149,7 +149,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
         var denseScores = new double[candidates.Count];
         for (var i = 0; i < candidates.Count; i++)
         {
-            denseScores[i] = LearningUtils.Core.Embeddings.EmbeddingMath.Cosine(queryVector, LearningUtils.Core.Embeddings.EmbeddingMath.Unpack(candidates[i].Chunk.Embedding));
+            denseScores[i] = EmbeddingMath.Cosine(queryVector, EmbeddingMath.Unpack(candidates[i].Chunk.Embedding));
         }
         var bm25Scores = bm25.ScoreAll(queryTokens);
         // Each side is normalized on its own over all candidates before blending, so the two score
@@ -192,7 +192,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
     }
 
     /// <summary>
-    /// Original behavior: walk the reranked order, expand each kept chunk out via
+    /// Chunk-first routing: walk the reranked order, expand each kept chunk out via
     /// <see cref="Expand"/>, dedup via the Deduper.
     /// </summary>
     private List<Emitted> RouteChunkFirst(
@@ -356,7 +356,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
         {
             var (fileIdx, toc) = sections[i];
             var file = files[fileIdx];
-            denseScores[i] = LearningUtils.Core.Embeddings.EmbeddingMath.Cosine(queryVector, SectionMeanVector(file, toc));
+            denseScores[i] = EmbeddingMath.Cosine(queryVector, SectionMeanVector(file, toc));
         }
 
         var denseNorm = RetrievalMath.MinMaxNormalize(denseScores);
@@ -376,7 +376,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
     {
         var inSection = file.Chunks
             .Where(c => c.Position >= toc.FirstPosition && c.Position <= toc.LastPosition)
-            .Select(c => LearningUtils.Core.Embeddings.EmbeddingMath.Unpack(c.Embedding))
+            .Select(c => EmbeddingMath.Unpack(c.Embedding))
             .Where(v => v.Length > 0)
             .ToList();
 
@@ -429,7 +429,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
             // at least 0.06. Otherwise the first chunk in position order is the anchor.
             var table = inSection.FirstOrDefault(c =>
                 c.Text.Contains("Table:", StringComparison.Ordinal) ||
-                RetrievalMath.DigitRatio(c.Text) >= 0.06);
+                RetrievalMath.DigitRatio(c.Text) >= RetrievalMath.NumberDenseThreshold);
             if (table is not null)
             {
                 anchor = table;
@@ -442,7 +442,7 @@ public sealed class NotebookRetrieval(AIService ai, IEmbeddingProvider embedder)
     /// <summary>
     /// Growing-window expansion within the anchor's section: add chunks after the
     /// anchor first, then before it once the section's tail is exhausted, until the
-    /// packed text would exceed expand_cap.
+    /// packed text would exceed <paramref name="expandCap"/>.
     /// </summary>
     private static Emitted Expand(RetrievalFile file, Candidate anchor, int expandCap, bool anchorAtTable, string? sectionTitle = null)
     {

@@ -139,7 +139,7 @@ public sealed class PptxReader : ITextExtractor
 
             // The outline level is clamped to 0..8, so the indent is at most 16 spaces; a level of
             // 3, for example, gives "      - text".
-            var level = (int)(p.ParagraphProperties?.Level?.Value ?? 0);
+            var level = p.ParagraphProperties?.Level?.Value ?? 0;
             level = Math.Clamp(level, 0, 8);
 
             sb.Append(new string(' ', level * 2))
@@ -210,7 +210,7 @@ public sealed class PptxReader : ITextExtractor
         {
             // A line break becomes a space, so the paragraph stays on one output line; field text
             // such as slide numbers is not collected here.
-            if (node is DocumentFormat.OpenXml.Drawing.Text t)
+            if (node is D.Text t)
                 sb.Append(t.Text);
             else if (node is D.Break)
                 sb.Append(' ');

@@ -24,7 +24,7 @@ public sealed class RtfReader : ITextExtractor
     {
         var output = new StringBuilder();
         var skipStack = new Stack<bool>();
-        var dropDepth = false; // currently inside a destination we discard
+        var dropping = false; // currently inside a destination we discard
 
         var i = 0;
         while (i < rtf.Length)
@@ -35,7 +35,7 @@ public sealed class RtfReader : ITextExtractor
             {
                 // Each group remembers the drop state outside it, so closing the group restores
                 // that state.
-                skipStack.Push(dropDepth);
+                skipStack.Push(dropping);
                 i++;
                 continue;
             }
@@ -44,7 +44,7 @@ public sealed class RtfReader : ITextExtractor
                 // A stray closing brace with nothing pushed is ignored instead of throwing.
                 if (skipStack.Count > 0)
                 {
-                    dropDepth = skipStack.Pop();
+                    dropping = skipStack.Pop();
                 }
                 i++;
                 continue;
@@ -60,7 +60,7 @@ public sealed class RtfReader : ITextExtractor
 
             if (c != '\\')
             {
-                if (!dropDepth)
+                if (!dropping)
                 {
                     output.Append(c);
                 }
@@ -80,7 +80,7 @@ public sealed class RtfReader : ITextExtractor
             // Literal-character escapes: \\ \{ \}
             if (next is '\\' or '{' or '}')
             {
-                if (!dropDepth)
+                if (!dropping)
                 {
                     output.Append(next);
                 }
@@ -93,7 +93,7 @@ public sealed class RtfReader : ITextExtractor
             {
                 // Stays set until the enclosing group closes, discarding the whole ignorable
                 // destination.
-                dropDepth = true;
+                dropping = true;
                 i++;
                 continue;
             }
@@ -107,7 +107,7 @@ public sealed class RtfReader : ITextExtractor
                 {
                     var hex = rtf.Substring(i, 2);
                     i += 2;
-                    if (!dropDepth && int.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var code))
+                    if (!dropping && int.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var code))
                     {
                         // The hex value is taken as a character code directly, with no code-page
                         // translation.
@@ -159,13 +159,13 @@ public sealed class RtfReader : ITextExtractor
                 case "line":
                 case "sect":
                 case "page":
-                    if (!dropDepth)
+                    if (!dropping)
                     {
                         output.Append('\n');
                     }
                     break;
                 case "tab":
-                    if (!dropDepth)
+                    if (!dropping)
                     {
                         output.Append('\t');
                     }
@@ -177,7 +177,7 @@ public sealed class RtfReader : ITextExtractor
                     }
                     // A \uN is followed by a fallback character (usually '?')
                     // that must be skipped once.
-                    if (!dropDepth)
+                    if (!dropping)
                     {
                         var codePoint = negative ? 65536 - number : number;
                         output.Append((char)(codePoint & 0xFFFF));
@@ -195,7 +195,7 @@ public sealed class RtfReader : ITextExtractor
                     break;
                 case "pict" or "info" or "fonttbl" or "rsidtbl" or "colortbl" or "stylesheet" or "themedata":
                     // Embedded tables/objects: skip the whole group.
-                    dropDepth = true;
+                    dropping = true;
                     break;
             }
         }
