@@ -13,7 +13,7 @@ public partial class NotebookEditDialog : FluentWindow
         NameBox.Text = name;
         IconList.ItemsSource = NotebookVisuals.IconChoices;
         IconList.SelectedItem = NotebookVisuals.IconChoices.FirstOrDefault(c => c.Name == icon);
-        AccentList.ItemsSource = Enumerable.Range(0, 8).Select(i => NotebookVisuals.AccentBrush(i, Guid.Empty)).ToList();
+        AccentList.ItemsSource = Enumerable.Range(0, NotebookVisuals.PaletteSize).Select(i => NotebookVisuals.AccentBrush(i, Guid.Empty)).ToList();
         AccentList.SelectedIndex = accentIndex;
     }
 

@@ -22,7 +22,7 @@ public sealed class CitationTextBlock : TextBlock
 
     public CitationTextBlock()
     {
-        FontSize = 14;  // 与笔记本问答的 Markdown 气泡一致
+        FontSize = ChatTypography.FontSize;  // 与笔记本问答的 Markdown 气泡一致
         // The Sources collection is watched only while loaded, so a collection that outlives this
         // block does not keep it alive; a reload watches it again and catches up.
         Loaded += (_, _) =>
@@ -97,9 +97,7 @@ public sealed class CitationTextBlock : TextBlock
                 ToolTip = source.FileName,
                 Cursor = Cursors.Hand
             };
-            // Each link captures its own source for the click handler.
-            var captured = source;
-            link.Click += (_, _) => CitationPopover.Show(captured, null);
+            link.Click += (_, _) => CitationPopover.Show(source, null);
             Inlines.Add(link);
 
             cursor = m.Index + m.Length;

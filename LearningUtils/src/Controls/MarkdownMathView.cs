@@ -236,7 +236,7 @@ public sealed class MarkdownMathView : UserControl
         var plain = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
-            FontSize = 14
+            FontSize = ChatTypography.FontSize
         };
         // Bound rather than copied, so Markdown that changes later (streamed text) still shows.
         plain.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Markdown)) { Source = this });
@@ -295,16 +295,16 @@ public sealed class MarkdownMathView : UserControl
         var md = Markdown ?? "";
         // Only the citation indices are sent to the page; the full items stay here for the popover
         // lookup.
-        var srcs = (Sources ?? Enumerable.Empty<LearningUtils.ViewModels.SourceItem>())
+        var sourceIndices = (Sources ?? Enumerable.Empty<LearningUtils.ViewModels.SourceItem>())
             .Select(s => s.Index).ToArray();
         // Serializing to JSON yields a quoted, escaped JavaScript string literal, so quotes,
         // backslashes and newlines in the Markdown cannot break the injected script.
-        string json = JsonSerializer.Serialize(md);
-        string idx = JsonSerializer.Serialize(srcs);
+        string markdownJson = JsonSerializer.Serialize(md);
+        string sourceIndicesJson = JsonSerializer.Serialize(sourceIndices);
 
         await _web.CoreWebView2.ExecuteScriptAsync(
             "var __c=document.getElementById('content'); if(__c) __c.style.fontSize='14px';");
-        await _web.CoreWebView2.ExecuteScriptAsync($"window.setContent({json}, {idx});");
+        await _web.CoreWebView2.ExecuteScriptAsync($"window.setContent({markdownJson}, {sourceIndicesJson});");
 
         // First successful render hides the loading overlay
         if (!_firstRendered)

@@ -88,7 +88,7 @@ public sealed class MarkdownNativeView : ContentControl
 
     public MarkdownNativeView()
     {
-        FontSize = 14;
+        FontSize = ChatTypography.FontSize;
         // A rebuild also runs on load and whenever the view becomes visible. The brush lookups
         // then pick up the theme resources current at that moment.
         Loaded += (_, _) =>
@@ -346,9 +346,7 @@ public sealed class MarkdownNativeView : ContentControl
                 // Falls back to the control's own Foreground when the theme has no accent brush.
                 // TextDecorations is null so the citation shows no underline.
                 var link = new Hyperlink(new Run($"[{k}]")) { Foreground = accent ?? Foreground, TextDecorations = null, ToolTip = src.FileName, Cursor = System.Windows.Input.Cursors.Hand };
-                // The lambda captures its own copy so each link opens its own source.
-                var captured = src;
-                link.Click += (_, _) => CitationPopover.Show(captured, null);
+                link.Click += (_, _) => CitationPopover.Show(src, null);
                 target.Add(link);
             }
             else target.Add(new Run($"[{m.Groups[1].Value}]"));

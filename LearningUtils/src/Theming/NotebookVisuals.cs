@@ -16,7 +16,7 @@ public static class NotebookVisuals
     /// Must equal the number of Accent resources; both an explicit index and the id-derived default
     /// are reduced modulo this.
     /// </summary>
-    private const int PaletteSize = 8;
+    internal const int PaletteSize = 8;
 
     /// <summary>
     /// A selectable notebook icon: a stable key plus a human label, for the edit

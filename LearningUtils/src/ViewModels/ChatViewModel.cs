@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using LearningUtils.Core.AI;
 using LearningUtils.Core.AI.Server;
 using LearningUtils.Core.Embeddings;
+using LearningUtils.Core.Models;
 using LearningUtils.Core.Persistence;
 using LearningUtils.Core.Prompts;
 using Microsoft.Extensions.DependencyInjection;
@@ -142,7 +143,7 @@ public partial class ChatViewModel : ObservableObject
         foreach (var a in all)
             Artifacts.Add(new ArtifactItem(
                 a.Id, a.Kind, a.Name,
-                a.Kind == "quiz" && a.Attempts > 0 ? $"{a.BestScorePct:0}%" : null)
+                a.Kind == ArtifactKinds.Quiz && a.Attempts > 0 ? $"{a.BestScorePct:0}%" : null)
             {
                 IsNew = highlightNew && !previousIds.Contains(a.Id),
                 NotebookId = notebookId

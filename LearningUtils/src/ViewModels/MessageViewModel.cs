@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using LearningUtils.Core.AI;
 using LearningUtils.Core.Models;
 using LearningUtils.Core.Retrieval;
-using MediaClipboard = System.Windows.Clipboard;
+using Clipboard = System.Windows.Clipboard;
 
 namespace LearningUtils.ViewModels;
 
@@ -175,7 +175,7 @@ public partial class MessageViewModel : ObservableObject
         if (string.IsNullOrEmpty(Content)) return;
         // SetText throws when another process holds the clipboard. A failed copy is dropped rather
         // than surfaced.
-        try { MediaClipboard.SetText(Content); }
+        try { Clipboard.SetText(Content); }
         catch { /* clipboard can be locked momentarily; ignore */ }
     }
 }

@@ -105,8 +105,8 @@ public sealed class MindmapCanvasView : UserControl
         // Layout writes Width, Height, CenterX and CenterY onto every visible node, so it must run
         // before edges and chips read them.
         _bounds = MindmapLayout.Layout(Root);
-        // 80 is twice Pad: content gets Pad on every side, matching the OffX/OffY shift.
-        _contentSize = new Size(_bounds.Width + 80, _bounds.Height + 80);
+        // Content gets Pad on every side, matching the OffX/OffY shift.
+        _contentSize = new Size(_bounds.Width + 2 * Pad, _bounds.Height + 2 * Pad);
         AddEdges(Root);
         AddNodes(Root);
         // Pan and zoom are kept unless a fit was asked for, so collapsing a branch or changing
@@ -365,13 +365,10 @@ public sealed class MindmapCanvasView : UserControl
         var menu = new ContextMenu();
         foreach (var kind in MindmapPalette.All)
         {
-            // Copy the loop variable for the closure; harmless in modern C# foreach but keeps the
-            // intent explicit.
-            var captured = kind;
             menu.Items.Add(new MenuItem
             {
                 Header = kind.ToString(),
-                Command = new RelayClick(() => MindmapPalette.SetActive(captured)),
+                Command = new RelayClick(() => MindmapPalette.SetActive(kind)),
             });
         }
         // The shared helper takes an action; the menu opening is attached after so it can
