@@ -50,7 +50,7 @@ public class ChatTests
     public async Task A_follow_up_is_rewritten_against_the_last_eight_messages_before_retrieval()
     {
         var (sp, sessionId, _) = await SeedAsync();
-        await using var __ = sp;
+        await using var _ = sp;
         var db = Db(sp);
         var t = DateTimeOffset.UtcNow.AddMinutes(-10);
         for (var i = 0; i < 10; i++)
